@@ -243,7 +243,16 @@ internal static class UpdateLaunchHost {
   private static bool WaitForParentExit(Ticket ticket) {
     try {
       var parent = Process.GetProcessById(ticket.ParentPid);
-      return parent.WaitForExit(ticket.ParentWaitMs);
+      // WaitForExit can return at once for a process that is not the helper's child (seen under
+      // Mono), so HasExited is polled every 250 ms until the deadline instead.
+      var deadline = DateTime.UtcNow.AddMilliseconds(ticket.ParentWaitMs);
+      while (!parent.HasExited) {
+        if (DateTime.UtcNow > deadline) {
+          return false;
+        }
+        Thread.Sleep(250);
+      }
+      return true;
     } catch (ArgumentException) {
       return true;
     } catch {
@@ -500,7 +509,8 @@ internal static class UpdateLaunchHost {
     if (!map.TryGetValue(key, out value) || value == null) {
       return result;
     }
-    var list = value as System.Collections.ArrayList;
+    // The serializer hands a JSON array back as object[]; IList also covers an ArrayList.
+    var list = value as System.Collections.IList;
     if (list == null) {
       return result;
     }

@@ -115,11 +115,37 @@ public sealed class LaunchTests : IDisposable {
   }
 
   [Fact]
+  public void WaitsForParentThatExitsWithinTimeout() {
+    using (var parent = Process.Start("sleep", "1.5")) {
+      var ticket = Ticket(parent.Id);
+      ticket["parentWaitTimeoutMs"] = 20000;
+      Assert.Equal(0, Run(ticket));
+      AssertStatus(ticket, "installer_started", "");
+      Assert.True(parent.HasExited);
+    }
+  }
+
+  [Fact]
   public void TimesOutWhileParentLives() {
     var ticket = Ticket(Keep("parent-app").Id);
     Assert.Equal(10, Run(ticket));
     AssertStatus(ticket, "launcher_timeout", "UPDATE_LAUNCHER_PROCESS_WAIT_TIMEOUT");
     Assert.False(File.Exists(InstallerLog));
+  }
+
+  [Fact]
+  public void WaitsForTicketsAppProcesses() {
+    var app = Keep("ticket-app");
+    var ticket = Ticket(ExitedPid());
+    ticket["appProcessNames"] = new[] { "ticket-app.exe" };
+    Assert.Equal(10, Run(ticket));
+    AssertStatus(ticket, "launcher_timeout", "UPDATE_LAUNCHER_PROCESS_WAIT_TIMEOUT");
+    Assert.False(File.Exists(InstallerLog));
+
+    app.Kill();
+    app.WaitForExit();
+    Assert.Equal(0, Run(ticket));
+    AssertStatus(ticket, "installer_started", "");
   }
 
   [Theory]
